@@ -1,4 +1,3 @@
-using BepInEx.Core.Logging.Interpolation;
 using BepInEx;
 using BepInEx.Logging;
 using ExtraObjectiveSetup.JSON;

@@ -1,5 +1,4 @@
 using Agents;
-using Il2CppInterop.Runtime.Attributes;
 using Player;
 using SNetwork;
 
