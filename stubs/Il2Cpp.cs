@@ -32,8 +32,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly global::System.Collections.Generic.List<T> _items = new();
 
-        public int Count => _items.Count;
-
         public void Add(T item) => _items.Add(item);
 
         public bool Remove(T item) => _items.Remove(item);

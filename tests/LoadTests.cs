@@ -20,8 +20,8 @@ public sealed class LoadTests : GameTest
             Assert.False(EOSWardenEventManager.Current.AddEventDefinition("Unused", type, _ => { }));
         }
 
-        Assert.Contains("FilesWithType2004=1, Definitions=2.", TestGame.LoadLog);
-        Assert.Contains("FilesWithType2005=1, Definitions=1.", TestGame.LoadLog);
+        Assert.Contains("FilesWithType2004=1, Definitions=3.", TestGame.LoadLog);
+        Assert.Contains("FilesWithType2005=1, Definitions=2.", TestGame.LoadLog);
         Assert.Contains("LaserRoom config reload complete.", TestGame.LoadLog);
         Assert.Contains("AddEvents plugin loaded.", TestGame.LoadLog);
     }

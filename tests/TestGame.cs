@@ -23,7 +23,9 @@ internal static class TestGame
               { "Type": "AddPlayersToDeathEventGroup", "Count": 2, "Enabled": true, "Position": { "x": 50, "y": 0, "z": 0 },
                 "Events": [ { "Type": 902, "Count": 42, "Enabled": true } ] },
               { "Type": "2005", "Count": 1, "Enabled": true, "Position": { "x": 60, "y": 0, "z": 0 },
-                "Events": [ { "Type": 903, "Count": 43, "Enabled": true } ] } ] } ] }
+                "Events": [ { "Type": 903, "Count": 43, "Enabled": true } ] },
+              { "Type": 2004, "Count": 2, "Enabled": false, "Position": { "x": 50, "y": 0, "z": 0 } },
+              { "Type": 2005, "Count": 1, "Enabled": false, "Position": { "x": 60, "y": 0, "z": 0 } } ] } ] }
             """);
         Console.SetOut(Output);
         Game.Start(Folder, typeof(Plugin).Assembly);
