@@ -446,30 +446,23 @@ namespace UnityEngine
                 }
             }
 
-            foreach (var go in GameObject.Scene.ToArray())
+            var scene = GameObject.Scene.Where(go => go.activeInHierarchy).ToArray();
+            foreach (var go in scene)
             {
-                foreach (var trigger in go.Components.OfType<CapsuleCollider>().ToArray())
+                foreach (var trigger in go.Components.OfType<CapsuleCollider>().Where(c => c.enabled && c.isTrigger && c != null).ToArray())
                 {
-                    if (!go.activeInHierarchy || !trigger.enabled || !trigger.isTrigger || trigger == null)
+                    foreach (var collider in scene.Where(other => other != go).SelectMany(other => other.Components.OfType<Collider>()).ToArray())
                     {
-                        continue;
-                    }
-
-                    foreach (var other in GameObject.Scene.ToArray())
-                    {
-                        foreach (var collider in other.Components.OfType<Collider>().ToArray())
+                        if (!collider.enabled || collider == null || !trigger.Contains(collider.transform.position))
                         {
-                            if (other == go || !other.activeInHierarchy || !collider.enabled || collider == null || !trigger.Contains(collider.transform.position))
-                            {
-                                continue;
-                            }
+                            continue;
+                        }
 
-                            foreach (var behaviour in go.Components.OfType<MonoBehaviour>().ToArray())
+                        foreach (var behaviour in go.Components.OfType<MonoBehaviour>().ToArray())
+                        {
+                            if (behaviour.enabled && behaviour != null)
                             {
-                                if (behaviour.enabled && behaviour != null)
-                                {
-                                    Messages.Send(behaviour, "OnTriggerStay", collider);
-                                }
+                                Messages.Send(behaviour, "OnTriggerStay", collider);
                             }
                         }
                     }
