@@ -16,7 +16,8 @@ public sealed class LaserRoomTests : GameTest
             Laser(2, $"\"SensorGroup\": [ {{ {Line(P(5, 0, 5), P(5, 4, 5))} }} ]"),
             Laser(3, Line(P(-3, 1, 0), P(-3, 1, -4))),
             Laser(4, Line(P(0, 0, 0), P(1, 0, 0))).Replace("\"Enabled\": true", "\"Enabled\": false"),
-            Laser(5, Line(P(1, 1, 1), P(1, 1, 1.05f))));
+            Laser(5, Line(P(1, 1, 1), P(1, 1, 1.05f))),
+            Laser(6, Line(P(0, 5, 0), P(4, 5, 0))).Replace("\"Color\": { \"r\": 1, \"g\": 0, \"b\": 0 }, ", ""));
 
         Game.BuildLevel(201);
 
@@ -37,6 +38,8 @@ public sealed class LaserRoomTests : GameTest
         Assert.Equal(2f, Child(visual, "Glow_1").GetComponent<LineRenderer>().startWidth);
         Assert.Equal(3f, visual.GetComponent<Light>().range);
         Assert.Null(Child(Find("LaserRoom_3_0"), "Visual").GetComponent<Light>());
+        Assert.Contains("LaserRoom built Count=6 Center=(2, 5, 0)", Log);
+        Assert.True(IsOn(Find("LaserRoom_6_0")));
     }
 
     [Theory]

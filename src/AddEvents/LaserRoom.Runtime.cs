@@ -425,6 +425,7 @@ internal sealed class LaserRoomComponent : MonoBehaviour
 
     private static Color ToColor(LaserRoomVec4 color)
     {
+        color ??= new LaserRoomVec4();
         return new Color(color.r, color.g, color.b, color.a);
     }
 
