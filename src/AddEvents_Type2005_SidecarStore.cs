@@ -151,7 +151,7 @@ internal static class AddEventsType2005SidecarStore
 			}
 			value.Enqueue(item);
 		}
-		Queue<AddEventsType2005EventData> queue = new Queue<AddEventsType2005EventData>(list);
+		List<AddEventsType2005EventData> queue = new List<AddEventsType2005EventData>(list);
 		foreach (WardenObjectiveEventData item2 in list2)
 		{
 			if ((int)item2.Type != 2005)
@@ -166,10 +166,11 @@ internal static class AddEventsType2005SidecarStore
 			}
 			else if (queue.Count > 0)
 			{
-				value3 = queue.Dequeue();
+				value3 = queue[0];
 			}
 			if (value3 != null)
 			{
+				queue.Remove(value3);
 				ByEventPointer[((Il2CppObjectBase)(object)item2).Pointer] = value3;
 			}
 		}

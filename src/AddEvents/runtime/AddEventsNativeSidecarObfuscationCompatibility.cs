@@ -128,7 +128,7 @@ internal static class AddEventsType2004SidecarStore
             queue.Enqueue(sidecar);
         }
 
-        var fallbackQueue = new Queue<AddEventsType2004EventData>(parsed);
+        var fallbackQueue = new List<AddEventsType2004EventData>(parsed);
 
         foreach (var eventData in events)
         {
@@ -141,10 +141,13 @@ internal static class AddEventsType2004SidecarStore
             if (bySignature.TryGetValue(sig, out var queue) && queue.Count > 0)
                 sidecar = queue.Dequeue();
             else if (fallbackQueue.Count > 0)
-                sidecar = fallbackQueue.Dequeue();
+                sidecar = fallbackQueue[0];
 
             if (sidecar != null)
+            {
+                fallbackQueue.Remove(sidecar);
                 ByEventPointer[eventData.Pointer] = sidecar;
+            }
         }
     }
 
