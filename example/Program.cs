@@ -61,6 +61,9 @@ static void Run(string line)
         case "die" when words.Length == 2:
             Game.KillPlayer(int.Parse(words[1], CultureInfo.InvariantCulture));
             break;
+        case "revive" when words.Length == 2:
+            Game.RevivePlayer(int.Parse(words[1], CultureInfo.InvariantCulture));
+            break;
         case "frames" when words.Length == 2:
             Game.RunFrames(int.Parse(words[1], CultureInfo.InvariantCulture));
             break;

@@ -144,7 +144,7 @@ public class Dam_PlayerDamageBase
     }
 
     public PlayerAgent Owner { get; }
-    public float Health { get; private set; } = MaxHealth;
+    public float Health { get; internal set; } = MaxHealth;
 
     /// <summary>Damage that cannot kill: it lowers health to 1 at the least.</summary>
     public void NoAirDamage(float dam) => Health = MathF.Max(Health - dam, MathF.Min(Health, 1f));

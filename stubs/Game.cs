@@ -69,6 +69,18 @@ public static class Game
         agent.Damage.ReceiveSetDead();
     }
 
+    /// <summary>A teammate revives the player of a slot.</summary>
+    public static void RevivePlayer(int slot)
+    {
+        if (!Players.TryGetValue(slot, out var agent))
+        {
+            throw new ArgumentException($"no player in slot {slot}");
+        }
+
+        agent.Damage.Health = Dam_PlayerDamageBase.MaxHealth;
+        agent.Alive = true;
+    }
+
     public static void RunFrames(int count)
     {
         for (int i = 0; i < count; i++)

@@ -61,6 +61,19 @@ public sealed class EventGroupTests : GameTest
         Game.KillPlayer(1);
         Game.KillPlayer(0);
         Assert.Equal(2, Occurrences(Log, nested));
+
+        Game.RevivePlayer(0);
+        Game.RevivePlayer(1);
+        Game.RunEvent(add);
+        Game.RunFrames(1);
+        Game.KillPlayer(1);
+        Game.RevivePlayer(1);
+        Game.RunFrames(1);
+        Game.KillPlayer(0);
+        Assert.Equal(2, Occurrences(Log, nested));
+        Game.RunFrames(1);
+        Game.KillPlayer(1);
+        Assert.Equal(3, Occurrences(Log, nested));
     }
 
     [Theory]
@@ -92,7 +105,8 @@ public sealed class EventGroupTests : GameTest
     {
         var events = EOSJson.Deserialize<List<WardenObjectiveEventData>>($$"""
             [ { "Type": {{type}}, "Count": 3, "Enabled": true, "Events": [ { "Type": {{type}}1, "Count": 1, "Enabled": true } ] },
-              { "Type": {{type}}, "Count": 3, "Enabled": true, "Events": [ { "Type": {{type}}2, "Count": 2, "Enabled": true } ] } ]
+              { "Type": {{type}}, "Count": 3, "Enabled": true, "Events": [ { "Type": {{type}}2, "Count": 2, "Enabled": true } ] },
+              { "Type": {{type}}, "Count": 3, "Events": [ { "Type": {{type}}3, "Count": 3, "Enabled": true } ] } ]
             """);
         Game.SetPlayer(0, Vector3.zero);
 
@@ -100,6 +114,13 @@ public sealed class EventGroupTests : GameTest
         Game.KillPlayer(0);
 
         Assert.Contains($"[Game] warden event Type={type}2", Log);
+        Assert.DoesNotContain($"Type={type}1", Log);
+
+        Game.Cleanup();
+        Game.SetPlayer(0, Vector3.zero);
+        WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(events[2], eWardenObjectiveEventTrigger.None, true, 0f);
+        Game.KillPlayer(0);
+        Assert.Contains($"[Game] warden event Type={type}3", Log);
         Assert.DoesNotContain($"Type={type}1", Log);
     }
 }

@@ -133,6 +133,14 @@ namespace AddEvents;
             }
 
             _lastDeathFrameBySlot[slot] = frame;
+            foreach (var player in PlayerManager.PlayerAgentsInLevel)
+            {
+                if (player != null && player.Alive && IsValidPlayerSlot(player.PlayerSlotIndex))
+                {
+                    _downSlots[player.PlayerSlotIndex] = false;
+                }
+            }
+
             _downSlots[slot] = true;
 
             downCount = GetDownCount();
