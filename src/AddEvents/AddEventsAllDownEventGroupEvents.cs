@@ -29,12 +29,12 @@ internal static class AddEventsAllDownEventGroupEvents
 		if (!data.Enabled)
 		{
 			AddEventsAllDownEventGroupManager.Current.SetGroupEnabled(data.Count, false);
-			AddEventsRuntime.Log?.LogDebug((object)$"AddEvents Type 2005 all-down event group {data.Count} disabled and cleared.");
+			AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 all-down event group {data.Count} disabled and cleared.");
 			return;
 		}
 		List<PlayerAgent> players = ResolvePlayers(eventData, data);
 		int num = AddEventsAllDownEventGroupManager.Current.AddPlayersToGroup(data.Count, players, data.Events);
-		AddEventsRuntime.Log?.LogDebug((object)$"AddEvents Type 2005 all-down event group {data.Count}: added {num}/{players.Count} player(s), Events={data.Events.Count}.");
+		AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 all-down event group {data.Count}: added {num}/{players.Count} player(s), Events={data.Events.Count}.");
 	}
 
 	private static List<PlayerAgent> ResolvePlayers(WardenObjectiveEventData eventData, AddEventsType2005EventData data)
@@ -56,7 +56,7 @@ internal static class AddEventsAllDownEventGroupEvents
 		while (enumerator.MoveNext())
 		{
 			PlayerAgent current = enumerator.Current;
-			if (!((current == null) || !current.Alive) && (((Agents.Agent)(object)current).Position - origin).sqrMagnitude <= num)
+			if (!((current == null) || !current.Alive) && (current.Position - origin).sqrMagnitude <= num)
 			{
 				list.Add(current);
 			}
@@ -71,7 +71,7 @@ internal static class AddEventsAllDownEventGroupEvents
 		while (enumerator.MoveNext())
 		{
 			PlayerAgent current = enumerator.Current;
-			if (!((UnityEngine.Object)(object)current == null) && current.Alive)
+			if (!(current == null) && current.Alive)
 			{
 				list.Add(current);
 			}

@@ -44,7 +44,7 @@ namespace AddEvents
             if (float.IsNaN(value) || float.IsInfinity(value))
                 return 0;
 
-            return (int)Math.Round((double)(value * 1000f));
+            return (int)Math.Round(value * 1000f);
         }
     }
 }

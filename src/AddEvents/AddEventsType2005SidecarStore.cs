@@ -36,7 +36,7 @@ internal static class AddEventsType2005SidecarStore
 
 	internal static bool TryGet(WardenObjectiveEventData eventData, out AddEventsType2005EventData data)
 	{
-		if ((eventData != null) && ByEventPointer.TryGetValue(((Il2CppObjectBase)eventData).Pointer, out data))
+		if ((eventData != null) && ByEventPointer.TryGetValue(eventData.Pointer, out data))
 		{
 			return true;
 		}
@@ -48,9 +48,9 @@ internal static class AddEventsType2005SidecarStore
 				data = value[0];
 				if ((value.Count > 1) && AmbiguousWarningPrinted.Add(key))
 				{
-					AddEventsRuntime.Log?.LogWarning((object)"AddEvents Type 2005 sidecar fallback matched multiple definitions with the same vanilla signature. Using the first match. Make Count/Position/FogTransitionDuration/Enabled unique if this is not intended.");
+					AddEventsRuntime.Log?.LogWarning("AddEvents Type 2005 sidecar fallback matched multiple definitions with the same vanilla signature. Using the first match. Make Count/Position/FogTransitionDuration/Enabled unique if this is not intended.");
 				}
-				ByEventPointer[((Il2CppObjectBase)(object)eventData).Pointer] = data;
+				ByEventPointer[eventData.Pointer] = data;
 				return true;
 			}
 		}
@@ -59,7 +59,7 @@ internal static class AddEventsType2005SidecarStore
 			data = LooseFallback[0];
 			if (eventData != null)
 			{
-				ByEventPointer[((Il2CppObjectBase)(object)eventData).Pointer] = data;
+				ByEventPointer[eventData.Pointer] = data;
 			}
 			return true;
 		}
@@ -106,15 +106,15 @@ internal static class AddEventsType2005SidecarStore
 		}
 		catch (Exception ex)
 		{
-			AddEventsRuntime.Log?.LogWarning((object)$"AddEvents Type 2005 disk sidecar scan failed: {ex.GetType().Name}: {ex.Message}");
+			AddEventsRuntime.Log?.LogWarning($"AddEvents Type 2005 disk sidecar scan failed: {ex.GetType().Name}: {ex.Message}");
 		}
 		if (num3 > 0)
 		{
-			AddEventsRuntime.Log?.LogMessage((object)$"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, FilesWithType2005={num2}, Definitions={num3}.");
+			AddEventsRuntime.Log?.LogMessage($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, FilesWithType2005={num2}, Definitions={num3}.");
 		}
 		else
 		{
-			AddEventsRuntime.Log?.LogDebug((object)$"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, Definitions=0.");
+			AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, Definitions=0.");
 		}
 	}
 
@@ -171,7 +171,7 @@ internal static class AddEventsType2005SidecarStore
 			if (value3 != null)
 			{
 				queue.Remove(value3);
-				ByEventPointer[((Il2CppObjectBase)(object)item2).Pointer] = value3;
+				ByEventPointer[item2.Pointer] = value3;
 			}
 		}
 	}
@@ -351,7 +351,7 @@ internal static class AddEventsType2005SidecarStore
 		}
 		catch (Exception ex)
 		{
-			AddEventsRuntime.Log?.LogWarning((object)$"AddEvents Type 2005 could not deserialize nested Events: {ex.GetType().Name}: {ex.Message}");
+			AddEventsRuntime.Log?.LogWarning($"AddEvents Type 2005 could not deserialize nested Events: {ex.GetType().Name}: {ex.Message}");
 			return new List<WardenObjectiveEventData>();
 		}
 		finally
