@@ -33,49 +33,45 @@ internal static class AddEventsAllDownEventGroupEvents
 			return;
 		}
 		List<PlayerAgent> players = ResolvePlayers(eventData, data);
-		int num = AddEventsAllDownEventGroupManager.Current.AddPlayersToGroup(data.Count, players, data.Events);
-		AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 all-down event group {data.Count}: added {num}/{players.Count} player(s), Events={data.Events.Count}.");
+		int added = AddEventsAllDownEventGroupManager.Current.AddPlayersToGroup(data.Count, players, data.Events);
+		AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 all-down event group {data.Count}: added {added}/{players.Count} player(s), Events={data.Events.Count}.");
 	}
 
 	private static List<PlayerAgent> ResolvePlayers(WardenObjectiveEventData eventData, AddEventsType2005EventData data)
 	{
-		float num = data.HasFogTransitionDuration ? data.FogTransitionDuration : eventData.FogTransitionDuration;
+		float radius = data.HasFogTransitionDuration ? data.FogTransitionDuration : eventData.FogTransitionDuration;
 		Vector3 origin = data.HasPosition ? data.Position : eventData.Position;
-		if (num > 0f)
+		if (radius > 0f)
 		{
-			return GetPlayersInRadius(origin, num);
+			return GetPlayersInRadius(origin, radius);
 		}
 		return GetAllPlayers();
 	}
 
 	private static List<PlayerAgent> GetPlayersInRadius(Vector3 origin, float radius)
 	{
-		float num = radius * radius;
-		List<PlayerAgent> list = new List<PlayerAgent>();
-		Il2CppSystem.Collections.Generic.List<PlayerAgent>.Enumerator enumerator = PlayerManager.PlayerAgentsInLevel.GetEnumerator();
-		while (enumerator.MoveNext())
+		float squaredRadius = radius * radius;
+		List<PlayerAgent> result = new List<PlayerAgent>();
+		foreach (PlayerAgent player in PlayerManager.PlayerAgentsInLevel)
 		{
-			PlayerAgent current = enumerator.Current;
-			if (!((current == null) || !current.Alive) && (current.Position - origin).sqrMagnitude <= num)
+			if (player != null && player.Alive && (player.Position - origin).sqrMagnitude <= squaredRadius)
 			{
-				list.Add(current);
+				result.Add(player);
 			}
 		}
-		return list;
+		return result;
 	}
 
 	private static List<PlayerAgent> GetAllPlayers()
 	{
-		List<PlayerAgent> list = new List<PlayerAgent>();
-		Il2CppSystem.Collections.Generic.List<PlayerAgent>.Enumerator enumerator = PlayerManager.PlayerAgentsInLevel.GetEnumerator();
-		while (enumerator.MoveNext())
+		List<PlayerAgent> result = new List<PlayerAgent>();
+		foreach (PlayerAgent player in PlayerManager.PlayerAgentsInLevel)
 		{
-			PlayerAgent current = enumerator.Current;
-			if (!(current == null) && current.Alive)
+			if (player != null && player.Alive)
 			{
-				list.Add(current);
+				result.Add(player);
 			}
 		}
-		return list;
+		return result;
 	}
 }

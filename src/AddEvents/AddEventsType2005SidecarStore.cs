@@ -36,17 +36,17 @@ internal static class AddEventsType2005SidecarStore
 
 	internal static bool TryGet(WardenObjectiveEventData eventData, out AddEventsType2005EventData data)
 	{
-		if ((eventData != null) && ByEventPointer.TryGetValue(eventData.Pointer, out data))
+		if (eventData != null && ByEventPointer.TryGetValue(eventData.Pointer, out data))
 		{
 			return true;
 		}
 		if (eventData != null)
 		{
-			AddEventsType2005Signature key = AddEventsType2005Signature.FromEvent(eventData);
-			if (ByLooseSignature.TryGetValue(key, out List<AddEventsType2005EventData> value) && value.Count > 0)
+			AddEventsType2005Signature signature = AddEventsType2005Signature.FromEvent(eventData);
+			if (ByLooseSignature.TryGetValue(signature, out List<AddEventsType2005EventData> matches) && matches.Count > 0)
 			{
-				data = value[0];
-				if ((value.Count > 1) && AmbiguousWarningPrinted.Add(key))
+				data = matches[0];
+				if (matches.Count > 1 && AmbiguousWarningPrinted.Add(signature))
 				{
 					AddEventsRuntime.Log?.LogWarning("AddEvents Type 2005 sidecar fallback matched multiple definitions with the same vanilla signature. Using the first match. Make Count/Position/FogTransitionDuration/Enabled unique if this is not intended.");
 				}
@@ -74,18 +74,18 @@ internal static class AddEventsType2005SidecarStore
 			return;
 		}
 		_diskScanned = true;
-		int num = 0;
-		int num2 = 0;
-		int num3 = 0;
+		int scanned = 0;
+		int matchingFiles = 0;
+		int definitions = 0;
 		try
 		{
-			foreach (string item in EnumerateCandidateJsonFiles())
+			foreach (string file in EnumerateCandidateJsonFiles())
 			{
-				num++;
+				scanned++;
 				string json;
 				try
 				{
-					json = File.ReadAllText(item);
+					json = File.ReadAllText(file);
 				}
 				catch
 				{
@@ -95,12 +95,12 @@ internal static class AddEventsType2005SidecarStore
 				{
 					continue;
 				}
-				List<AddEventsType2005EventData> list = ParseType2005Nodes(json);
-				if (list.Count != 0)
+				List<AddEventsType2005EventData> parsed = ParseType2005Nodes(json);
+				if (parsed.Count != 0)
 				{
-					num2++;
-					num3 += list.Count;
-					RegisterLoose(list);
+					matchingFiles++;
+					definitions += parsed.Count;
+					RegisterLoose(parsed);
 				}
 			}
 		}
@@ -108,13 +108,13 @@ internal static class AddEventsType2005SidecarStore
 		{
 			AddEventsRuntime.Log?.LogWarning($"AddEvents Type 2005 disk sidecar scan failed: {ex.GetType().Name}: {ex.Message}");
 		}
-		if (num3 > 0)
+		if (definitions > 0)
 		{
-			AddEventsRuntime.Log?.LogMessage($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, FilesWithType2005={num2}, Definitions={num3}.");
+			AddEventsRuntime.Log?.LogMessage($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={scanned}, FilesWithType2005={matchingFiles}, Definitions={definitions}.");
 		}
 		else
 		{
-			AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={num}, Definitions=0.");
+			AddEventsRuntime.Log?.LogDebug($"AddEvents Type 2005 disk sidecar scan complete. FilesScanned={scanned}, Definitions=0.");
 		}
 	}
 
@@ -124,91 +124,91 @@ internal static class AddEventsType2005SidecarStore
 		{
 			return;
 		}
-		List<AddEventsType2005EventData> list = ParseType2005Nodes(json);
-		if (list.Count == 0)
+		List<AddEventsType2005EventData> parsed = ParseType2005Nodes(json);
+		if (parsed.Count == 0)
 		{
 			return;
 		}
-		RegisterLoose(list);
+		RegisterLoose(parsed);
 		if (result == null)
 		{
 			return;
 		}
-		List<WardenObjectiveEventData> list2 = new List<WardenObjectiveEventData>();
-		CollectEvents(result, list2, new HashSet<object>(ReferenceEqualityComparer.Instance), 0);
-		if (list2.Count == 0)
+		List<WardenObjectiveEventData> events = new List<WardenObjectiveEventData>();
+		CollectEvents(result, events, new HashSet<object>(ReferenceEqualityComparer.Instance), 0);
+		if (events.Count == 0)
 		{
 			return;
 		}
-		Dictionary<AddEventsType2005Signature, Queue<AddEventsType2005EventData>> dictionary = new Dictionary<AddEventsType2005Signature, Queue<AddEventsType2005EventData>>();
-		foreach (AddEventsType2005EventData item in list)
+		Dictionary<AddEventsType2005Signature, Queue<AddEventsType2005EventData>> bySignature = new Dictionary<AddEventsType2005Signature, Queue<AddEventsType2005EventData>>();
+		foreach (AddEventsType2005EventData sidecar in parsed)
 		{
-			AddEventsType2005Signature key = new AddEventsType2005Signature(item.Count, item.Enabled, item.FogTransitionDuration, item.Position);
-			if (!dictionary.TryGetValue(key, out Queue<AddEventsType2005EventData> value))
+			AddEventsType2005Signature sig = new AddEventsType2005Signature(sidecar.Count, sidecar.Enabled, sidecar.FogTransitionDuration, sidecar.Position);
+			if (!bySignature.TryGetValue(sig, out Queue<AddEventsType2005EventData> queue))
 			{
-				value = new Queue<AddEventsType2005EventData>();
-				dictionary[key] = value;
+				queue = new Queue<AddEventsType2005EventData>();
+				bySignature[sig] = queue;
 			}
-			value.Enqueue(item);
+			queue.Enqueue(sidecar);
 		}
-		List<AddEventsType2005EventData> queue = new List<AddEventsType2005EventData>(list);
-		foreach (WardenObjectiveEventData item2 in list2)
+		List<AddEventsType2005EventData> fallbackQueue = new List<AddEventsType2005EventData>(parsed);
+		foreach (WardenObjectiveEventData eventData in events)
 		{
-			if ((int)item2.Type != 2005)
+			if ((int)eventData.Type != 2005)
 			{
 				continue;
 			}
-			AddEventsType2005EventData value3 = null;
-			AddEventsType2005Signature key2 = AddEventsType2005Signature.FromEvent(item2);
-			if (dictionary.TryGetValue(key2, out Queue<AddEventsType2005EventData> value2) && value2.Count > 0)
+			AddEventsType2005EventData sidecar = null;
+			AddEventsType2005Signature sig = AddEventsType2005Signature.FromEvent(eventData);
+			if (bySignature.TryGetValue(sig, out Queue<AddEventsType2005EventData> queue) && queue.Count > 0)
 			{
-				value3 = value2.Dequeue();
+				sidecar = queue.Dequeue();
 			}
-			else if (queue.Count > 0)
+			else if (fallbackQueue.Count > 0)
 			{
-				value3 = queue[0];
+				sidecar = fallbackQueue[0];
 			}
-			if (value3 != null)
+			if (sidecar != null)
 			{
-				queue.Remove(value3);
-				ByEventPointer[item2.Pointer] = value3;
+				fallbackQueue.Remove(sidecar);
+				ByEventPointer[eventData.Pointer] = sidecar;
 			}
 		}
 	}
 
 	private static void RegisterLoose(IEnumerable<AddEventsType2005EventData> parsed)
 	{
-		foreach (AddEventsType2005EventData item in parsed)
+		foreach (AddEventsType2005EventData sidecar in parsed)
 		{
-			string looseFingerprint = GetLooseFingerprint(item);
+			string looseFingerprint = GetLooseFingerprint(sidecar);
 			if (RegisteredLooseFingerprints.Add(looseFingerprint))
 			{
-				AddEventsType2005Signature key = new AddEventsType2005Signature(item.Count, item.Enabled, item.FogTransitionDuration, item.Position);
-				if (!ByLooseSignature.TryGetValue(key, out List<AddEventsType2005EventData> value))
+				AddEventsType2005Signature sig = new AddEventsType2005Signature(sidecar.Count, sidecar.Enabled, sidecar.FogTransitionDuration, sidecar.Position);
+				if (!ByLooseSignature.TryGetValue(sig, out List<AddEventsType2005EventData> list))
 				{
-					value = new List<AddEventsType2005EventData>(1);
-					ByLooseSignature[key] = value;
+					list = new List<AddEventsType2005EventData>(1);
+					ByLooseSignature[sig] = list;
 				}
-				value.Add(item);
-				LooseFallback.Add(item);
+				list.Add(sidecar);
+				LooseFallback.Add(sidecar);
 			}
 		}
 	}
 
 	private static string GetLooseFingerprint(AddEventsType2005EventData data)
 	{
-		int num = 17;
-		foreach (WardenObjectiveEventData @event in data.Events)
+		int hash = 17;
+		foreach (WardenObjectiveEventData child in data.Events)
 		{
-			num = (num * 31) + (int)@event.Type;
-			num = (num * 31) + @event.Count;
-			num = (num * 31) + @event.LocalIndex.GetHashCode();
-			num = (num * 31) + @event.Layer.GetHashCode();
-			num = (num * 31) + @event.DimensionIndex.GetHashCode();
-			num = (num * 31) + @event.Position.GetHashCode();
-			num = (num * 31) + @event.FogTransitionDuration.GetHashCode();
+			hash = (hash * 31) + (int)child.Type;
+			hash = (hash * 31) + child.Count;
+			hash = (hash * 31) + child.LocalIndex.GetHashCode();
+			hash = (hash * 31) + child.Layer.GetHashCode();
+			hash = (hash * 31) + child.DimensionIndex.GetHashCode();
+			hash = (hash * 31) + child.Position.GetHashCode();
+			hash = (hash * 31) + child.FogTransitionDuration.GetHashCode();
 		}
-		return string.Join("|", data.Count, data.Enabled, data.FogTransitionDuration, data.Position.x, data.Position.y, data.Position.z, data.Events.Count, num);
+		return string.Join("|", data.Count, data.Enabled, data.FogTransitionDuration, data.Position.x, data.Position.y, data.Position.z, data.Events.Count, hash);
 	}
 
 	private static IEnumerable<string> EnumerateCandidateJsonFiles()
@@ -222,15 +222,15 @@ internal static class AddEventsType2005SidecarStore
 			IEnumerable<string> files;
 			try
 			{
-				files = Enumerable.ToArray(Directory.EnumerateFiles(root, "*.json", SearchOption.AllDirectories));
+				files = Directory.EnumerateFiles(root, "*.json", SearchOption.AllDirectories).ToArray();
 			}
 			catch
 			{
 				continue;
 			}
-			foreach (string item in files)
+			foreach (string file in files)
 			{
-				yield return item;
+				yield return file;
 			}
 		}
 	}
@@ -245,10 +245,10 @@ internal static class AddEventsType2005SidecarStore
 
 	private static List<AddEventsType2005EventData> ParseType2005Nodes(string json)
 	{
-		List<AddEventsType2005EventData> list = new List<AddEventsType2005EventData>();
+		List<AddEventsType2005EventData> parsed = new List<AddEventsType2005EventData>();
 		try
 		{
-			JsonNode? jsonNode = JsonNode.Parse(json, new JsonNodeOptions
+			JsonNode? root = JsonNode.Parse(json, new JsonNodeOptions
 			{
 				PropertyNameCaseInsensitive = true
 			}, new JsonDocumentOptions
@@ -256,15 +256,15 @@ internal static class AddEventsType2005SidecarStore
 				AllowTrailingCommas = true,
 				CommentHandling = JsonCommentHandling.Skip
 			});
-			if (jsonNode != null)
+			if (root != null)
 			{
-				TraverseJson(jsonNode, list);
+				TraverseJson(root, parsed);
 			}
 		}
 		catch
 		{
 		}
-		return list;
+		return parsed;
 	}
 
 	private static void TraverseJson(JsonNode node, List<AddEventsType2005EventData> output)
@@ -275,49 +275,44 @@ internal static class AddEventsType2005SidecarStore
 			{
 				output.Add(ParseEventData(obj));
 			}
+			foreach (KeyValuePair<string, JsonNode?> pair in obj)
 			{
-				foreach (KeyValuePair<string, JsonNode?> item in obj)
+				if (pair.Value != null)
 				{
-					if (item.Value != null)
-					{
-						TraverseJson(item.Value, output);
-					}
+					TraverseJson(pair.Value, output);
 				}
-				return;
 			}
+			return;
 		}
-		if (!(node is JsonArray jsonArray))
+		if (node is not JsonArray array)
 		{
 			return;
 		}
-		foreach (JsonNode item2 in jsonArray)
+		foreach (JsonNode item in array)
 		{
-			if (item2 != null)
+			if (item != null)
 			{
-				TraverseJson(item2, output);
+				TraverseJson(item, output);
 			}
 		}
 	}
 
 	private static bool IsType2005Object(JsonObject obj)
 	{
-		if (!obj.TryGetPropertyValue("Type", out JsonNode value))
+		if (!obj.TryGetPropertyValue("Type", out JsonNode typeNode))
 		{
 			return false;
 		}
-		if (value is JsonValue val)
+		if (typeNode is JsonValue value)
 		{
-			if (val.TryGetValue<int>(out var value2))
+			if (value.TryGetValue<int>(out var numericType))
 			{
-				return value2 == 2005;
+				return numericType == 2005;
 			}
-			if (val.TryGetValue<string>(out string value3))
+			if (value.TryGetValue<string>(out string stringType))
 			{
-				if (!string.Equals(value3, "2005", StringComparison.OrdinalIgnoreCase))
-				{
-					return string.Equals(value3, "AddPlayersToAllDownEventGroup", StringComparison.OrdinalIgnoreCase);
-				}
-				return true;
+				return string.Equals(stringType, "2005", StringComparison.OrdinalIgnoreCase)
+					|| string.Equals(stringType, "AddPlayersToAllDownEventGroup", StringComparison.OrdinalIgnoreCase);
 			}
 		}
 		return false;
@@ -325,21 +320,21 @@ internal static class AddEventsType2005SidecarStore
 
 	private static AddEventsType2005EventData ParseEventData(JsonObject obj)
 	{
-		AddEventsType2005EventData addEventsType2005EventData = new AddEventsType2005EventData
+		AddEventsType2005EventData data = new AddEventsType2005EventData
 		{
 			Count = ReadInt(obj, "Count"),
 			HasEnabled = obj.ContainsKey("Enabled"),
 			Enabled = ReadBool(obj, "Enabled", fallback: true),
 			HasPosition = obj.ContainsKey("Position"),
-			Position = ReadVector3(obj.TryGetPropertyValue("Position", out var value) ? value : null),
+			Position = ReadVector3(obj.TryGetPropertyValue("Position", out var position) ? position : null),
 			HasFogTransitionDuration = obj.ContainsKey("FogTransitionDuration"),
 			FogTransitionDuration = ReadFloat(obj, "FogTransitionDuration")
 		};
-		if (obj.TryGetPropertyValue("Events", out JsonNode value2) && value2 != null)
+		if (obj.TryGetPropertyValue("Events", out JsonNode eventsNode) && eventsNode != null)
 		{
-			addEventsType2005EventData.Events = DeserializeEvents(value2.ToJsonString());
+			data.Events = DeserializeEvents(eventsNode.ToJsonString());
 		}
-		return addEventsType2005EventData;
+		return data;
 	}
 
 	private static List<WardenObjectiveEventData> DeserializeEvents(string json)
@@ -366,18 +361,18 @@ internal static class AddEventsType2005SidecarStore
 		{
 			return;
 		}
-		if (obj is WardenObjectiveEventData item)
+		if (obj is WardenObjectiveEventData eventData)
 		{
-			output.Add(item);
+			output.Add(eventData);
 			return;
 		}
-		if (obj is IEnumerable enumerable && !(obj is string))
+		if (obj is IEnumerable enumerable && obj is not string)
 		{
-			foreach (object item2 in enumerable)
+			foreach (object item in enumerable)
 			{
-				if (item2 != null)
+				if (item != null)
 				{
-					CollectEvents(item2, output, visited, depth + 1);
+					CollectEvents(item, output, visited, depth + 1);
 				}
 			}
 			return;
@@ -385,17 +380,15 @@ internal static class AddEventsType2005SidecarStore
 		Type type = obj.GetType();
 		if (!type.IsPrimitive && !type.IsEnum && type != typeof(string))
 		{
-			PropertyInfo[] properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			for (int i = 0; i < properties.Length; i++)
+			foreach (PropertyInfo property in type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
 			{
-				PropertyInfo propertyInfo = properties[i];
-				if (propertyInfo.GetIndexParameters().Length != 0)
+				if (property.GetIndexParameters().Length != 0)
 				{
 					continue;
 				}
 				try
 				{
-					object value = propertyInfo.GetValue(obj);
+					object value = property.GetValue(obj);
 					if (value != null)
 					{
 						CollectEvents(value, output, visited, depth + 1);
@@ -405,16 +398,14 @@ internal static class AddEventsType2005SidecarStore
 				{
 				}
 			}
-			FieldInfo[] fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			for (int j = 0; j < fields.Length; j++)
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
 			{
-				FieldInfo fieldInfo = fields[j];
 				try
 				{
-					object value2 = fieldInfo.GetValue(obj);
-					if (value2 != null)
+					object value = field.GetValue(obj);
+					if (value != null)
 					{
-						CollectEvents(value2, output, visited, depth + 1);
+						CollectEvents(value, output, visited, depth + 1);
 					}
 				}
 				catch
@@ -428,15 +419,15 @@ internal static class AddEventsType2005SidecarStore
 	{
 		try
 		{
-			if (node.TryGetPropertyValue(name, out JsonNode value) && value is JsonValue val)
+			if (node.TryGetPropertyValue(name, out JsonNode n) && n is JsonValue value)
 			{
-				if (val.TryGetValue<int>(out var value2))
+				if (value.TryGetValue<int>(out var result))
 				{
-					return value2;
+					return result;
 				}
-				if (val.TryGetValue<string>(out string value3) && int.TryParse(value3, out value2))
+				if (value.TryGetValue<string>(out string text) && int.TryParse(text, out result))
 				{
-					return value2;
+					return result;
 				}
 			}
 		}
@@ -450,19 +441,19 @@ internal static class AddEventsType2005SidecarStore
 	{
 		try
 		{
-			if (node.TryGetPropertyValue(name, out JsonNode value) && value is JsonValue val)
+			if (node.TryGetPropertyValue(name, out JsonNode n) && n is JsonValue value)
 			{
-				if (val.TryGetValue<float>(out var value2))
+				if (value.TryGetValue<float>(out var result))
 				{
-					return value2;
+					return result;
 				}
-				if (val.TryGetValue<double>(out var value3))
+				if (value.TryGetValue<double>(out var doubleValue))
 				{
-					return (float)value3;
+					return (float)doubleValue;
 				}
-				if (val.TryGetValue<string>(out string value4) && float.TryParse(value4, NumberStyles.Float, CultureInfo.InvariantCulture, out value2))
+				if (value.TryGetValue<string>(out string text) && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				{
-					return value2;
+					return result;
 				}
 			}
 		}
@@ -476,15 +467,15 @@ internal static class AddEventsType2005SidecarStore
 	{
 		try
 		{
-			if (node.TryGetPropertyValue(name, out JsonNode value) && value is JsonValue val)
+			if (node.TryGetPropertyValue(name, out JsonNode n) && n is JsonValue value)
 			{
-				if (val.TryGetValue<bool>(out var value2))
+				if (value.TryGetValue<bool>(out var result))
 				{
-					return value2;
+					return result;
 				}
-				if (val.TryGetValue<string>(out string value3) && bool.TryParse(value3, out value2))
+				if (value.TryGetValue<string>(out string text) && bool.TryParse(text, out result))
 				{
-					return value2;
+					return result;
 				}
 			}
 		}
@@ -496,10 +487,10 @@ internal static class AddEventsType2005SidecarStore
 
 	private static Vector3 ReadVector3(JsonNode? node)
 	{
-		if (!(node is JsonObject node2))
+		if (node is not JsonObject obj)
 		{
 			return Vector3.zero;
 		}
-		return new Vector3(ReadFloat(node2, "x"), ReadFloat(node2, "y"), ReadFloat(node2, "z"));
+		return new Vector3(ReadFloat(obj, "x"), ReadFloat(obj, "y"), ReadFloat(obj, "z"));
 	}
 }
