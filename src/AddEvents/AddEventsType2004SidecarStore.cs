@@ -132,7 +132,7 @@ internal static class AddEventsType2004SidecarStore
 
         foreach (var eventData in events)
         {
-            if ((int)eventData.Type != 2004)
+            if ((int)eventData.Type != (int)AddEventsCustomEventType.AddPlayersToDeathEventGroup)
                 continue;
 
             AddEventsType2004EventData? sidecar = null;
@@ -279,7 +279,7 @@ internal static class AddEventsType2004SidecarStore
             return false;
 
         if (value.TryGetValue<int>(out var numericType))
-            return numericType == 2004;
+            return numericType == (int)AddEventsCustomEventType.AddPlayersToDeathEventGroup;
 
         if (value.TryGetValue<string>(out var stringType))
             return string.Equals(stringType, "2004", StringComparison.OrdinalIgnoreCase)

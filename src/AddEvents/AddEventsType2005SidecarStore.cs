@@ -154,7 +154,7 @@ internal static class AddEventsType2005SidecarStore
 		List<AddEventsType2005EventData> fallbackQueue = new List<AddEventsType2005EventData>(parsed);
 		foreach (WardenObjectiveEventData eventData in events)
 		{
-			if ((int)eventData.Type != 2005)
+			if ((int)eventData.Type != (int)AddEventsCustomEventType.AddPlayersToAllDownEventGroup)
 			{
 				continue;
 			}
@@ -307,7 +307,7 @@ internal static class AddEventsType2005SidecarStore
 		{
 			if (value.TryGetValue<int>(out var numericType))
 			{
-				return numericType == 2005;
+				return numericType == (int)AddEventsCustomEventType.AddPlayersToAllDownEventGroup;
 			}
 			if (value.TryGetValue<string>(out string stringType))
 			{
