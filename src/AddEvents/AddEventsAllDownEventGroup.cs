@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic;
 using FloLib.Networks.Replications;
 using SNetwork;
-using System;
-using System.Collections.Generic;
 using ExtraObjectiveSetup;
 using GameData;
-using System.Collections.Generic;
-using BepInEx.Logging;
 using GTFO.API;
 using Player;
-using System.Collections.Generic;
 using UnityEngine;
+
 namespace AddEvents;
     internal sealed class AddEventsAllDownEventGroup
     {

@@ -2,7 +2,6 @@ namespace AddEvents
 {
     using System;
     using System.Collections.Generic;
-    using BepInEx.Logging;
     using ExtraObjectiveSetup;
     using FloLib.Networks.Replications;
     using GameData;

@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using GameData;
 using GTFO.API;
 using SNetwork;

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using GameData;
 using ExtraObjectiveSetup.JSON;
-using Il2CppInterop.Runtime;
 
 namespace AddEvents;
 

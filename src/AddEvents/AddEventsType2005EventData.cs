@@ -1,10 +1,7 @@
 namespace AddEvents
 {
     using System.Collections.Generic;
-    using BepInEx.Logging;
-    using HarmonyLib;
     using GameData;
-    using GTFO.API;
     using UnityEngine;
 
     internal sealed class AddEventsType2005EventData

@@ -1,9 +1,6 @@
 using BepInEx;
-using BepInEx.Logging;
 using ExtraObjectiveSetup.JSON;
 using GameData;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using UnityEngine;

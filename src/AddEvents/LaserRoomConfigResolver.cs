@@ -1,18 +1,8 @@
 using BepInEx;
-using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using FloLib.Networks.Replications;
-using GameData;
-using HarmonyLib;
-using Player;
-using SNetwork;
 using System.Reflection;
-using System.Text;
-using AddEvents;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using UnityEngine;
 
 namespace AddEvents
 {

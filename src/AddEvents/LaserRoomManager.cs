@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using ExtraObjectiveSetup.BaseClasses;
 using GameData;
 using GTFO.API;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using AddEvents.Patches;
 using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;

@@ -1,5 +1,3 @@
-using Agents;
-using Player;
 using SNetwork;
 
 namespace AddEvents;

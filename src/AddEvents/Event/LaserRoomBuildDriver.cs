@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 
