@@ -356,7 +356,6 @@ namespace AddEvents
         }
     }
 
-    // ---- Harmony patches ---------------------------------------------------------------
     // Both Dam_PlayerDamageBase.ReceiveSetDead and Dam_PlayerDamageLocal.ReceiveSetDead
     // are patched so that either path reports the death.
 

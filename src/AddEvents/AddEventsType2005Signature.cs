@@ -3,7 +3,6 @@ namespace AddEvents
     using System;
     using GameData;
 
-    // ---- Value-type dedup signature ----------------------------------------------------
     internal readonly struct AddEventsType2005Signature : IEquatable<AddEventsType2005Signature>
     {
         private readonly int _count;

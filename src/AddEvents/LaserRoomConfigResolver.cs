@@ -66,7 +66,7 @@ namespace AddEvents
 
             return false;
         }
-}
+    }
 
     internal static class MTFOPartialDataIdResolver
     {
@@ -195,5 +195,5 @@ namespace AddEvents
             if (element.ValueKind == JsonValueKind.String && uint.TryParse(element.GetString(), out uint parsed)) { id = parsed; return true; }
             return false;
         }
-}
+    }
 }
