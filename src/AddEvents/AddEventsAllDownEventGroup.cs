@@ -5,6 +5,7 @@ using SNetwork;
 using ExtraObjectiveSetup;
 using GameData;
 using GTFO.API;
+using HarmonyLib;
 using Player;
 using UnityEngine;
 
@@ -470,7 +471,7 @@ namespace AddEvents;
         }
     }
 
-    [global::HarmonyLib.HarmonyPatch(typeof(Dam_PlayerDamageBase), nameof(Dam_PlayerDamageBase.ReceiveSetDead))]
+    [HarmonyPatch(typeof(Dam_PlayerDamageBase), nameof(Dam_PlayerDamageBase.ReceiveSetDead))]
     internal static class AddEventsAllDownEvent_DamPlayerDamageBaseReceiveSetDeadPatch
     {
         private static void Postfix(Dam_PlayerDamageBase __instance)
@@ -496,7 +497,7 @@ namespace AddEvents;
         }
     }
 
-    [global::HarmonyLib.HarmonyPatch(typeof(Dam_PlayerDamageLocal), nameof(Dam_PlayerDamageLocal.ReceiveSetDead))]
+    [HarmonyPatch(typeof(Dam_PlayerDamageLocal), nameof(Dam_PlayerDamageLocal.ReceiveSetDead))]
     internal static class AddEventsAllDownEvent_DamPlayerDamageLocalReceiveSetDeadPatch
     {
         private static void Postfix(Dam_PlayerDamageLocal __instance)
